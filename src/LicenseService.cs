@@ -1,0 +1,43 @@
+using System;
+using Oblatix.ManicTime.Server;
+using Oblatix.ManicTime.Server.ClientSettings;
+using Oblatix.ManicTime.Server.ClientSettings.Dto;
+using Oblatix.ManicTime.Shared.AppSettings;
+
+internal class LicenseService(GlobalAppSettings globalAppSettings, LicenseValidator licenseKeyReader)
+{
+	public LicenseLimits? GetLicense()
+	{
+		var settingsDto = globalAppSettings
+			.GetSnapshotForGlobalScope()
+			.GetClientSettings()
+			.DeserializeGlobal();
+
+		var licensing = settingsDto?.Licensing;
+
+		// A missing licensing section throws, while an empty or unparseable licence string returns
+		// null instead.
+		ArgumentNullException.ThrowIfNull(licensing);
+
+		var licenseKeyInfo = LicenseKey.Parse(licensing?.License);
+		if (licenseKeyInfo == null)
+		{
+			return null;
+		}
+
+		if (licenseKeyInfo.Kind == LicenseKind.NotSet)
+		{
+			return LicenseLimits.NotSetLicense;
+		}
+
+		// Key and Checksum are non-null here because Parse builds only NotSet or Active keys, and
+		// NotSet has already returned.
+		var emailLicense = licenseKeyReader.DecryptOrDefault(licenseKeyInfo.Key!, licenseKeyInfo.Checksum!);
+		if (emailLicense == null)
+		{
+			return null;
+		}
+
+		return new LicenseLimits(licenseKeyInfo, emailLicense);
+	}
+}

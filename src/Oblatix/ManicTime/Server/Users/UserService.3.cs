@@ -1,0 +1,98 @@
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.Errors;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.Extensions.Logging;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+    public async Task<bool> IsAllowedToAsync(
+        int currentUserId,
+        ServerUser user,
+        ServerUserOperation serverUserOperation,
+        CancellationToken cancellationToken)
+    {
+        var authenticationType = _globalAppSettings.GetSnapshot().AuthenticationType();
+        var userCountBelowLicenseLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        var builder = new UsersAllowedOperationsBuilder(
+            new UserAllowedOperationsBuilder(authenticationType, currentUserId, userCountBelowLicenseLimit));
+        return builder.GetAllowedOperations(user).Contains(serverUserOperation);
+    }
+
+    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
+    {
+        using var profile = Profiler.Task("UserService.CreateUserAsync");
+
+        var user = (ManicTimeUser) manicTimeUser;
+        if (string.IsNullOrEmpty(user.LockSecret) || string.IsNullOrEmpty(user.Username) ||
+            !user.ValidateEmail())
+        {
+            throw new ArgumentException("CreateUser arguments are invalid or missing.");
+        }
+
+        var lockSecret = TripleDesCipher.Encrypt(user.LockSecret);
+        var serverUser =
+            ServerUser.CreateNew("ManicTime", user.UserKey, user.Username, user.DisplayName, null, null, null, null,
+                lockSecret, 1, null);
+        var allLoginsAllowed = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
+        if (!allLoginsAllowed)
+        {
+            serverUser = serverUser.Archive();
+        }
+
+        serverUser = await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
+        return serverUser;
+    }
+
+    public async Task ChangeUserEmailAsync(int userId, string email, CancellationToken cancellationToken)
+    {
+        using var profile = Profiler.Task("UserService.ChangeUserEmailAsync");
+
+        var existingSettings =
+            (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
+                .ConfigureAwait(false)).SingleOrDefault();
+
+        if (existingSettings == null)
+        {
+            throw new NotFoundException($"User with id {userId} could not be found.");
+        }
+
+        var editedUser = existingSettings.UserType switch
+        {
+            "ManicTime" => existingSettings.Update(email, existingSettings.Name, email, null),
+            "Windows" => existingSettings.Update(existingSettings.Username, existingSettings.DisplayName,
+                existingSettings.UserKey, email),
+            _ => throw new UserNotFoundException()
+        };
+
+        if (editedUser.Password != null)
+        {
+            editedUser = editedUser.ResetPasswordHard(
+                editedUser.Password,
+                TripleDesCipher.Encrypt(_tokenGenerator.Generate()),
+                TripleDesCipher.Encrypt(_tokenGenerator.Generate()));
+        }
+
+        await _userDatabase.SaveAsync(editedUser, CancellationToken.None).ConfigureAwait(false);
+        _logger.LogInformation("User updated: {UserId},{UserKey},{Username}", editedUser.UserId, editedUser.UserKey,
+            editedUser.Username);
+    }
+
+    public async Task<ServerUser?> DeactivateAsync(
+        ServerUser serverUser,
+        CancellationToken cancellationToken = default)
+    {
+        var existingSettings = (await _userDatabase.GetAsync(
+                UserDatabaseQuery.All.WithUserTypeAndKey(serverUser.UserType, serverUser.UserKey), cancellationToken)
+            .ConfigureAwait(false))
+            .SingleOrDefault();
+        if (existingSettings == null)
+        {
+            return null;
+        }
+
+        return await _userDatabase.SaveAsync(existingSettings.Deactivate(), cancellationToken).ConfigureAwait(false);
+    }
+}

@@ -1,0 +1,35 @@
+using System.Security.Cryptography;
+using System.Text;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+using Microsoft.Extensions.DependencyInjection;
+
+/// <summary>
+/// Resolves the key in this order: no license or feature gives null; a license with a source gives
+/// a hash of its key; otherwise the value comes from the stored-document fingerprint.
+/// </summary>
+internal class WebCatApiKeyHashProvider : IWebCatApiKeyProvider
+{
+    private readonly LicenseService _licenseService;
+    private readonly DocumentFingerprintService _documentFingerprintService;
+    private readonly HashAlgorithm _hasher = MD5.Create();
+
+    public WebCatApiKeyHashProvider(IServiceProvider rootServiceProvider)
+    {
+        _licenseService = rootServiceProvider.GetRequiredService<LicenseService>();
+        _documentFingerprintService = rootServiceProvider.GetRequiredService<DocumentFingerprintService>();
+    }
+
+    public async Task<string> GetApiKeyHashAsync()
+    {
+        LicenseLimits license = _licenseService.GetLicense();
+        // Null means automatic category assignment is not available for this license.
+        if (license == null || !license.Features.AutomaticCategoryAssignment)
+            return null;
+        // A license whose source is not the default value uses its own key. The result is Base64
+        // of the MD5 hash of the UTF-8 bytes.
+        if (license.Info.Source != default)
+            return Convert.ToBase64String(_hasher.ComputeHash(Encoding.UTF8.GetBytes(license.Info.Key)));
+
+        return await _documentFingerprintService.GetFingerprintAsync();
+    }
+}

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Localization;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Oblatix.ManicTime.Server.Security;

@@ -1,0 +1,5 @@
+namespace Oblatix.ManicTime.Shared;
+
+public class NotFoundException(string message = null) : Exception(message);
+
+public class OperationValidationException(string message = null) : Exception(message);

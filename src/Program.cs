@@ -1,0 +1,41 @@
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Authentication;
+using Oblatix.ManicTime.Server.GlobalExceptionFilter;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Users;
+
+var builder = WebApplication.CreateBuilder(args);
+
+builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
+builder.Host.ConfigureContainer<ContainerBuilder>(container =>
+{
+    container.RegisterType<GlobalAppSettings>().SingleInstance();
+    container.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+    container.RegisterType<UserContextAccessor>().AsImplementedInterfaces().SingleInstance();
+    container.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+    container.RegisterType<ServerRoleDatabase>().SingleInstance();
+    container.RegisterType<PasswordHasher>().SingleInstance();
+    container.RegisterType<AdministratorAccountStartupService>().As<IStartupService>().SingleInstance();
+});
+
+builder.Services.AddControllers(options => options.Filters.Add<ProjectExceptionFilter>()).AddNewtonsoftJson();
+builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
+    .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
+builder.Services.AddAuthorization();
+builder.Services.AddHttpContextAccessor();
+builder.Services.AddHostedService<StartupServicesHost>();
+
+var app = builder.Build();
+
+app.UseRouting();
+app.UseAuthentication();
+app.UseAuthorization();
+app.MapControllers();
+
+app.Run();
+
+public partial class Program;

@@ -48,7 +48,7 @@ internal static class CryptoHelpers
 		for (var i = 0; i < source.Length; i++)
 		{
 			var ch = source[i];
-			if (charactersToStrip.IndexOf(ch, 0) < 0)
+			if (charactersToStrip.IndexOf(ch, 0) >= 0)
 			{
 				sb.Append(ch);
 			}

@@ -32,7 +32,7 @@ internal class LicenseService(GlobalAppSettings globalAppSettings, LicenseValida
 
 		// Key and Checksum are non-null here because Parse builds only NotSet or Active keys, and
 		// NotSet has already returned.
-		var emailLicense = licenseKeyReader.DecryptOrDefault(licenseKeyInfo.Key!, licenseKeyInfo.Checksum!);
+		var emailLicense = licenseKeyReader.GetLicenseInfo(licenseKeyInfo.Key!, licenseKeyInfo.Checksum!);
 		if (emailLicense == null)
 		{
 			return null;

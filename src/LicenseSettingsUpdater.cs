@@ -21,9 +21,9 @@ internal class LicenseSettingsUpdater
     public async Task UpdateLicenseAsync(LicenseKey license, CancellationToken cancellationToken = default)
     {
         // Only organisation licences are validated here; other kinds are stored without a check.
-        if (license.Kind == ProductType.ManicTimeOrganizations)
+        if (license.Kind == LicenseKind.Active)
         {
-            var details = _licenseValidator.Validate(license.Key, license.Checksum);
+            var details = _licenseValidator.GetLicenseInfo(license.Key, license.Checksum);
             // A null result means the key and checksum did not validate, and nothing is written.
             if (details == null)
             {

@@ -13,6 +13,8 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Host.UseServiceProviderFactory(new AutofacServiceProviderFactory());
 builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 {
+    container.RegisterModule<AutofacRegistrationModule>();
+    container.RegisterType<LicenseValidator>().SingleInstance();
     container.RegisterType<GlobalAppSettings>().SingleInstance();
     container.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
     container.RegisterType<UserContextAccessor>().AsImplementedInterfaces().SingleInstance();

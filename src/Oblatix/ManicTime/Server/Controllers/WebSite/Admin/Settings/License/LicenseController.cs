@@ -49,7 +49,7 @@ public class LicenseController : Controller
         }
         
         // A trial exposes only its seat count; name, key and dates are left unset.
-        if (license.LicenseId.Kind == LicenseType.Trial)
+        if (license.LicenseId.Kind == LicenseKind.NotSet)
         {
             return new LicenseViewModel
             {

@@ -1,10 +1,13 @@
 using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authorization;
 using Oblatix.ManicTime.Server.GlobalExceptionFilter;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Users;
 
@@ -21,13 +24,15 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
     container.RegisterType<ServerRoleDatabase>().SingleInstance();
     container.RegisterType<PasswordHasher>().SingleInstance();
+    container.RegisterType<RequestTypeCache>().SingleInstance();
     container.RegisterType<AdministratorAccountStartupService>().As<IStartupService>().SingleInstance();
 });
 
 builder.Services.AddControllers(options => options.Filters.Add<ProjectExceptionFilter>()).AddNewtonsoftJson();
 builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
     .AddScheme<AuthenticationSchemeOptions, BasicAuthenticationHandler>(BasicAuthenticationHandler.SchemeName, null);
-builder.Services.AddAuthorization();
+builder.Services.AddAuthorization(options => options.DefaultPolicy =
+    new AuthorizationPolicyBuilder(BasicAuthenticationHandler.SchemeName).RequireAuthenticatedUser().Build());
 builder.Services.AddHttpContextAccessor();
 builder.Services.AddHostedService<StartupServicesHost>();
 
@@ -35,6 +40,7 @@ var app = builder.Build();
 
 app.UseRouting();
 app.UseAuthentication();
+app.UseUi();
 app.UseAuthorization();
 app.MapControllers();
 

@@ -95,7 +95,7 @@ public class GlobalAppSettings
     {
         var children = section.GetChildren().ToArray();
         if (children.Length == 0)
-            return section.Value == null ? new JObject() : bool.TryParse(section.Value, out var flag) ? new JValue(flag)
+            return section.Value == null ? JValue.CreateNull() : bool.TryParse(section.Value, out var flag) ? new JValue(flag)
                 : long.TryParse(section.Value, out var number) ? new JValue(number) : new JValue(section.Value);
         return new JObject(children.Select(child => new JProperty(child.Key, ToJson(child))));
     }

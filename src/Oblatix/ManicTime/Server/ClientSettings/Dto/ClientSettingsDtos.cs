@@ -51,4 +51,50 @@ public static class DeploymentFileProcessor
     /// Entries written into the client settings are forbidden to be overridden by clients.
     /// </summary>
     public static void Process(ClientSettingsLicensingDto dto) => dto._override ??= "forbid";
+
+    /// <summary>
+    /// For the admin page the server password is left out; otherwise the content keeps the
+    /// password the clients use.
+    /// </summary>
+    public static void Process(DeploymentFileDto content, bool forAdminPage)
+    {
+        if (forAdminPage && content?.Server != null)
+            content.Server.Password = null;
+    }
+}
+
+/// <summary>
+/// The tracker settings file handed to clients.
+/// </summary>
+public class DeploymentFileDto
+{
+    public ClientSettingsServerDto Server { get; set; }
+
+    /// <summary>
+    /// "forbid": a client may not override the settings of the file.
+    /// </summary>
+    public string _override { get; set; }
+}
+
+public class ClientSettingsServerDto
+{
+    public string Url { get; set; }
+    public string Password { get; set; }
+}
+
+public static class DeploymentContentExtensions
+{
+    public static DeploymentFileDto GetDeploymentContent(this IGlobalAppSettingsSnapshot snapshot)
+        => snapshot.Get<DeploymentFileDto>("deploymentContent");
+}
+
+/// <summary>
+/// Whether a client can sign in with a user: LockRequired is a local account that still waits for activation.
+/// </summary>
+[Newtonsoft.Json.JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
+public enum ClientValidStatus
+{
+    Invalid,
+    Valid,
+    LockRequired,
 }

@@ -2,13 +2,20 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authorization;
+using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.GlobalExceptionFilter;
+using Oblatix.ManicTime.Server.PrimaryTeams;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.StartupServices;
+using Oblatix.ManicTime.Shared.Tagging;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Timelines.Locking;
 using Oblatix.ManicTime.Shared.Users;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -18,14 +25,22 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
 {
     container.RegisterModule<AutofacRegistrationModule>();
     container.RegisterType<LicenseValidator>().SingleInstance();
+    container.RegisterModule<MyTimelinesModule>();
+    container.RegisterPrimaryTeams();
     container.RegisterType<GlobalAppSettings>().SingleInstance();
     container.Register(c => c.Resolve<GlobalAppSettings>().GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
     container.RegisterType<UserContextAccessor>().AsImplementedInterfaces().SingleInstance();
     container.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+    container.RegisterType<TeamDatabase>().AsSelf().As<IObservable<TeamSaved>>().SingleInstance();
+    container.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+    container.RegisterType<TimelineLockService>().SingleInstance();
+    container.RegisterType<ServerTagTimelineService>().SingleInstance();
+    container.RegisterType<TagImportService>().SingleInstance();
     container.RegisterType<ServerRoleDatabase>().SingleInstance();
     container.RegisterType<PasswordHasher>().SingleInstance();
     container.RegisterType<RequestTypeCache>().SingleInstance();
     container.RegisterType<AdministratorAccountStartupService>().As<IStartupService>().SingleInstance();
+    container.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
 });
 
 builder.Services.AddControllers(options => options.Filters.Add<ProjectExceptionFilter>()).AddNewtonsoftJson();

@@ -4,4 +4,10 @@ public static class StringExtensions
 {
     public static bool EqualsIgnoringCase(this string value, string other)
         => string.Equals(value, other, StringComparison.OrdinalIgnoreCase);
+
+    public static string ToCamelCase(this string value)
+        => string.IsNullOrEmpty(value) ? value : char.ToLowerInvariant(value[0]) + value[1..];
+
+    public static string ToPascalCase(this string value)
+        => string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value[1..];
 }

@@ -1,3 +1,6 @@
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Shared.Teams;
+
 namespace Oblatix.ManicTime.Shared.Users;
 
 /// <summary>
@@ -27,26 +30,96 @@ public record UserDatabaseQuery
            (UserIds == null || UserIds.Contains(user.Id));
 }
 
+/// <summary>
+/// Selects users; destroyed users only when included or asked for (IsDestroyed). Inside a tenant
+/// scope only that tenant's users match, unless the isolation is bypassed.
+/// </summary>
+public class UserSearchParameters
+{
+    public int[] Ids { get; init; }
+    public IEnumerable<string> ExternalIds { get; init; }
+    public int? TeamId { get; init; }
+    public bool? IsDestroyed { get; init; }
+    public bool IncludeDestroyed { get; init; }
+    public bool BypassTenantIsolation { get; init; }
+}
+
 public interface IUserDatabase
 {
     Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken);
+
+    Task<ServerUser> GetAsync(int userId, CancellationToken cancellationToken);
+
+    Task<ServerUser> GetAsync(UserSearchParameters parameters, CancellationToken cancellationToken);
+
+    Task<ServerUser[]> GetAllAsync(UserSearchParameters parameters, CancellationToken cancellationToken);
+
+    Task<int> GetTotalCountAsync(UserSearchParameters parameters, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Users that are not destroyed, all of them or those with the given ids.
+    /// </summary>
+    Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds);
 
     /// <summary>
     /// Stores the user; one without an id gets the next free id.
     /// </summary>
     Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
+
+    Task SetPrimaryTeamIdAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken);
+
+    Task SetDistinguishedNamesAsync(Dictionary<int, string> distinguishedNames, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Gives the user the username without its generated suffix.
+    /// </summary>
+    Task SetSuffixToUsernameAsync(int userId, string username, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Marks the user as deleted.
+    /// </summary>
+    Task DeleteAsync(int userId, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// The user can no longer sign in and is found only when destroyed users are asked for.
+    /// </summary>
+    Task DestroyAsync(int userId, CancellationToken cancellationToken);
 }
 
 /// <summary>
-/// Users kept in memory.
+/// Users kept in memory; team membership comes from the team database.
 /// </summary>
-public class UserDatabase : IUserDatabase
+public class UserDatabase(TeamDatabase teamDatabase) : IUserDatabase
 {
     private readonly Dictionary<int, ServerUser> _users = new();
     private int _lastId;
 
     public Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken)
         => Task.FromResult(Where(query.Matches));
+
+    public Task<ServerUser> GetAsync(int userId, CancellationToken cancellationToken)
+        => Task.FromResult(Where(a => a.Id == userId && !a.IsDestroyed).SingleOrDefault());
+
+    public async Task<ServerUser> GetAsync(UserSearchParameters parameters, CancellationToken cancellationToken)
+        => (await GetAllAsync(parameters, cancellationToken)).FirstOrDefault();
+
+    public async Task<ServerUser[]> GetAllAsync(UserSearchParameters parameters, CancellationToken cancellationToken)
+    {
+        var teamUserIds = parameters.TeamId == null ? null : await teamDatabase.GetUserIdsAsync(parameters.TeamId.Value, cancellationToken);
+        var tenantId = parameters.BypassTenantIsolation ? null : UserContextAccessor.Current?.TenantId;
+        var externalIds = parameters.ExternalIds?.ToHashSet();
+        return Where(a => (parameters.IsDestroyed == null ? parameters.IncludeDestroyed || !a.IsDestroyed : a.IsDestroyed == parameters.IsDestroyed) &&
+                          (parameters.Ids == null || parameters.Ids.Contains(a.Id)) &&
+                          (externalIds == null || externalIds.Contains(a.ExternalId)) &&
+                          (teamUserIds == null || teamUserIds.Contains(a.Id)) &&
+                          (tenantId == null || a.TenantId == null || a.TenantId == tenantId));
+    }
+
+    public async Task<int> GetTotalCountAsync(UserSearchParameters parameters, CancellationToken cancellationToken)
+        => (await GetAllAsync(parameters, cancellationToken)).Length;
+
+    public Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds)
+        => Task.FromResult(Where(a => !a.IsDestroyed && (userIds.Length == 0 || userIds.Contains(a.Id))));
 
     public Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken)
     {
@@ -57,6 +130,32 @@ public class UserDatabase : IUserDatabase
             _users[user.Id] = user;
             return Task.FromResult(user);
         }
+    }
+
+    public Task SetPrimaryTeamIdAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
+        => Change(userId, a => a with { PrimaryTeamId = primaryTeamId });
+
+    public async Task SetDistinguishedNamesAsync(Dictionary<int, string> distinguishedNames, CancellationToken cancellationToken)
+    {
+        foreach (var (userId, distinguishedName) in distinguishedNames)
+            await Change(userId, a => a with { DistinguishedName = distinguishedName });
+    }
+
+    public Task SetSuffixToUsernameAsync(int userId, string username, CancellationToken cancellationToken)
+        => Change(userId, a => a with { Username = username, Suffix = null });
+
+    public Task DeleteAsync(int userId, CancellationToken cancellationToken) => Change(userId, a => a.Deactivate());
+
+    public Task DestroyAsync(int userId, CancellationToken cancellationToken) => Change(userId, a => a with { IsDestroyed = true });
+
+    private Task Change(int userId, Func<ServerUser, ServerUser> change)
+    {
+        lock (_users)
+        {
+            if (_users.TryGetValue(userId, out var user))
+                _users[userId] = change(user);
+        }
+        return Task.CompletedTask;
     }
 
     private ServerUser[] Where(Func<ServerUser, bool> predicate)

@@ -5,11 +5,13 @@ using Microsoft.AspNetCore.Authorization;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimelines;
 using Oblatix.ManicTime.Server.GlobalExceptionFilter;
 using Oblatix.ManicTime.Server.PrimaryTeams;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.ServerTagging;
 using Oblatix.ManicTime.Server.Ui;
 using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DocumentDb;
 using Oblatix.ManicTime.Shared.Mediator;
 using Oblatix.ManicTime.Shared.StartupServices;
 using Oblatix.ManicTime.Shared.Tagging;
@@ -39,6 +41,10 @@ builder.Host.ConfigureContainer<ContainerBuilder>(container =>
     container.RegisterType<ServerRoleDatabase>().SingleInstance();
     container.RegisterType<PasswordHasher>().SingleInstance();
     container.RegisterType<RequestTypeCache>().SingleInstance();
+    container.RegisterType<DocumentDatabase>().SingleInstance();
+    container.RegisterType<DocumentFingerprintService>().SingleInstance();
+    container.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
+    container.RegisterType<WebCatApiKeyHashProvider>().AsSelf().As<IWebCatApiKeyProvider>().SingleInstance();
     container.RegisterType<AdministratorAccountStartupService>().As<IStartupService>().SingleInstance();
     container.RegisterType<PrimaryTeamsStartupService>().As<IStartupService>().SingleInstance();
 });
@@ -49,6 +55,7 @@ builder.Services.AddAuthentication(BasicAuthenticationHandler.SchemeName)
 builder.Services.AddAuthorization(options => options.DefaultPolicy =
     new AuthorizationPolicyBuilder(BasicAuthenticationHandler.SchemeName).RequireAuthenticatedUser().Build());
 builder.Services.AddHttpContextAccessor();
+builder.Services.AddSingleton(TimeProvider.System);
 builder.Services.AddHostedService<StartupServicesHost>();
 
 var app = builder.Build();

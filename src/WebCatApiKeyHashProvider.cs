@@ -4,7 +4,7 @@ using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssign
 using Microsoft.Extensions.DependencyInjection;
 
 /// <summary>
-/// Resolves the key in this order: no license or feature gives null; a license with a source gives
+/// Resolves the key in this order: no license gives null; a license with a source gives
 /// a hash of its key; otherwise the value comes from the stored-document fingerprint.
 /// </summary>
 internal class WebCatApiKeyHashProvider : IWebCatApiKeyProvider
@@ -22,13 +22,13 @@ internal class WebCatApiKeyHashProvider : IWebCatApiKeyProvider
     public async Task<string> GetApiKeyHashAsync()
     {
         LicenseLimits license = _licenseService.GetLicense();
-        // Null means automatic category assignment is not available for this license.
-        if (license == null || !license.Features.AutomaticCategoryAssignment)
+        // Null means automatic category assignment is not available: there is no license.
+        if (license == null)
             return null;
         // A license whose source is not the default value uses its own key. The result is Base64
         // of the MD5 hash of the UTF-8 bytes.
-        if (license.Info.Source != default)
-            return Convert.ToBase64String(_hasher.ComputeHash(Encoding.UTF8.GetBytes(license.Info.Key)));
+        if (license.LicenseId.Kind != default)
+            return Convert.ToBase64String(_hasher.ComputeHash(Encoding.UTF8.GetBytes(license.LicenseId.Key)));
 
         return await _documentFingerprintService.GetFingerprintAsync();
     }

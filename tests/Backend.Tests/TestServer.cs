@@ -1,4 +1,5 @@
 using System.Net.Http.Headers;
+using Microsoft.AspNetCore.TestHost;
 using System.Text;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
@@ -14,12 +15,18 @@ public sealed class TestServer : IDisposable
 {
     private readonly WebApplicationFactory<Program> _factory;
 
-    public TestServer(params (string Key, string Value)[] settings)
+    public TestServer(params (string Key, string Value)[] settings) : this(null, settings)
+    {
+    }
+
+    public TestServer(Action<IServiceCollection> configureServices, params (string Key, string Value)[] settings)
     {
         _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
         {
             foreach (var (key, value) in settings)
                 builder.UseSetting(key, value);
+            if (configureServices != null)
+                builder.ConfigureTestServices(configureServices);
         });
         _factory.Server.PreserveExecutionContext = true;
     }

@@ -40,4 +40,23 @@ internal class LicenseService(GlobalAppSettings globalAppSettings, LicenseValida
 
 		return new LicenseLimits(licenseKeyInfo, emailLicense);
 	}
+
+	/// <summary>
+	/// Removes the licence attached to a user: the Licensing entry of the user's own client settings.
+	/// </summary>
+	public async Task DetachLicenseAsync(int userId)
+	{
+		using var updater = await globalAppSettings.GetUpdaterAsync([SettingsScopes.User(userId)], null);
+		var settings = updater.GetClientSettings();
+		if (settings.Global == null)
+		{
+			return;
+		}
+
+		updater.SetClientSettings(settings with
+		{
+			Global = new DynamicSettings(settings.Global).Update(nameof(ClientSettingsGlobalDto.Licensing), null).Serialize(),
+		});
+		await updater.CommitAsync();
+	}
 }

@@ -25,3 +25,7 @@ public class ProjectExceptionFilter : IExceptionFilter
         context.ExceptionHandled = true;
     }
 }
+
+public class TeamNotFoundException() : NotFoundException("Team not found.");
+
+public class UserNotTeamMemberException() : OperationValidationException("The user is not a member of the team.");

@@ -1,5 +1,4 @@
 using Oblatix.ManicTime.Shared;
-using Oblatix.ManicTime.Shared.Errors;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.Logging;

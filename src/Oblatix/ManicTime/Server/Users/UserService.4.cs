@@ -14,23 +14,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task("UserService.Delete");
-
-        var users = await _userDatabase.GetAsync(
-            UserDatabaseQuery.All.WithUserIds(new[] { userId }), cancellationToken).ConfigureAwait(false);
-
-        var user = users.SingleOrDefault();
-        if (user == null || user.Deleted)
-        {
-            return;
-        }
-
-        user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
-        await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
-    }
-
     private async Task DeleteWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
     {
         var snapshot = _globalAppSettings.GetSnapshot(null, false);

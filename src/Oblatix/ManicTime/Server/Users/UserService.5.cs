@@ -1,13 +1,10 @@
-using Oblatix.AspNetCore.Client.Security;
+using Microsoft.Extensions.DependencyInjection;
+using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Users.Model;
 using Oblatix.ManicTime.Shared;
 using Oblatix.ManicTime.Shared.AppSettings;
-using Oblatix.ManicTime.Shared.Extensions;
-using Oblatix.ManicTime.Shared.Licensing;
-using Oblatix.ManicTime.Shared.Models;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -123,24 +120,17 @@ namespace Oblatix.ManicTime.Server.Users
                     isCurrentUserAdmin: isCurrentUserAdmin));
 
             // ToDictionary throws if two users share a UserId.
-            return users.ToDictionary(a => a.UserId, usersOperationBuilder.For);
+            return users.ToDictionary(a => a.UserId, usersOperationBuilder.GetAllowedOperations);
         }
 
-        public async Task<ServerUser[]> GetOrCreateUsersAsync(
-            IEnumerable<IUserSource> userSources,
-            CancellationToken cancellationToken = default)
+        /// <summary>
+        /// An administrator's rights grant every operation.
+        /// </summary>
+        private Task<bool> IsCurrentUserAdminAsync(CancellationToken cancellationToken)
         {
-            using var profiler = Profiler.Task($"{nameof(UserService)}.{nameof(GetOrCreateUsersAsync)}");
-
-            var users = new List<ServerUser>();
-            // Sources are handled one after another, each taking its own lock. The result keeps
-            // the input order, and a duplicate source gives the same user twice.
-            foreach (var userSource in userSources)
-            {
-                var response = await GetOrCreateUserAsync(userSource, cancellationToken);
-                users.Add(response.ServerUser);
-            }
-            return users.ToArray();
+            var token = serviceProvider.GetRequiredService<IAuthorizationTokenAccessor>().Token;
+            return Task.FromResult(Enum.GetValues<Operation>().All(token.IsAuthorized));
         }
+
     }
 }

@@ -31,7 +31,7 @@ public partial class UserService : IUserService
                        AuthorizationToken.NotSet,
                        SettingsScopes.User(user.UserId))))
         {
-            await DeleteUserTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+            await DeleteTimelinesAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
             await _serverRoleDatabase
                 .RemoveUserFromAllServerRolesAsync(user.UserId, cancellationToken);
@@ -79,7 +79,7 @@ public partial class UserService : IUserService
                 cancellationToken).ConfigureAwait(false);
         }
         
-        await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await DeleteWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(
             user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
         

@@ -14,7 +14,7 @@ public partial class UserService : IUserService
     public async Task RenameDuplicateUsernames(CancellationToken cancellationToken)
     {
         using var p = Profiler.Task("UserService.RenameDuplicateUsernames");
-        foreach (var (username, userList) in (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false))
+        foreach (var (username, userList) in (await _userDatabase.GetUsersAsync(cancellationToken).ConfigureAwait(false))
                  .Where(u => u.UserType == UserTypeEnum.Windows.ToStorageString())
                  .GroupBy(u => u.Username, StringComparer.OrdinalIgnoreCase)
                  .ToDictionary(grp => grp.Key, grp => grp.ToArray())

@@ -12,19 +12,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task($"{nameof(UserService)}.{nameof(SetPrimaryTeamAsync)}");
-        var users = await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false);
-        // SingleOrDefault throws if more than one user matches the id; a missing user returns null
-        // instead of failing.
-        var user = users.SingleOrDefault();
-        if (user == null)
-            return null;
-        user = user.SetPrimaryTeamId(primaryTeamId);
-        return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-    }
-
     public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
     {
         using var _ = Profiler.Task($"{nameof(UserService)}.{nameof(UnlockUserAsync)}");
@@ -69,7 +56,7 @@ public partial class UserService : IUserService
             $"{nameof(UserService)}.{nameof(UpdateNamesFromActiveDirectory)}");
         // Users are refreshed one at a time, awaiting each before the next.
         foreach (var user in users)
-            await UpdateUserDetailsFromActiveDirectoryAsync(user, cancellationToken).ConfigureAwait(false);
+            await UpdateNameFromActiveDirectory(user, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task SetMailErrorAsync(int userId, string mailError, CancellationToken cancellationToken)

@@ -12,7 +12,6 @@ using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
-using Oblatix.ManicTime.Shared.UserSettings;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
@@ -97,7 +96,7 @@ public partial class UserService(
         _logger.LogInformation("Started deleting user {UserId}", user.Id);
 
         // Nullify user from as many places as possible but don't delete any data.
-        await RemoveAllUserReferencesAsync(user.Id, cancellationToken);
+        await RemoveUserReferencesAsync(user, cancellationToken);
 
         // Remove user team memberships
         await _teamDatabase.SetUserTeamsAsync(user.Id, [], cancellationToken);
@@ -145,7 +144,8 @@ public partial class UserService(
             var totalUserCount = await _userDatabase.GetTotalCountAsync(new()
             {
                 IncludeDestroyed = true,
-                TeamId = deletedUser.Id
+                Ids = [deletedUser.Id],
+                IsTeamMember = true
             }, cancellationToken);
 
             if (totalUserCount > 0)
@@ -175,7 +175,7 @@ public partial class UserService(
                     .Select(u => u.Id);
                 // The team's membership is rewritten to the current user list minus the deleted
                 // user, so membership is replaced, not removed incrementally.
-                await _teamDatabase.SetUserTeamsAsync(team.Id, updatedUIds, cancellationToken);
+                await _teamDatabase.SetTeamUsersAsync(team.Id, updatedUIds, cancellationToken);
             }
 
             // Break primary team link
@@ -366,171 +366,8 @@ public partial class UserService(
         return [.. retrieved];
     }
 
-    /// <summary>
-    /// Returns the stored user when one exists; otherwise creates one in the default tenant with
-    /// only the source's basic fields. IsNew tells the caller which case happened.
-    /// </summary>
-    public async Task<GetOrCreateUserResult> GetOrCreateUserAsync(IUserSource userSource,
-        CancellationToken cancellationToken)
-    {
-        // We have to lock this method so we dont try to create the user more than once when there are more concurrent requests
-        using var _ = await _getOrCreateUserLock.LockAsync(userSource.ExternalId, cancellationToken);
-
-        // First, try to get existing user from database
-        var existingUser = await _userDatabase.GetAsync(new()
-        {
-            ExternalIds = [userSource.ExternalId],
-            IncludeLeaves = false,
-            IncludeTeams = false
-        }, cancellationToken);
-
-        // The lookup skips leaves and teams, so a user returned from this branch carries no leave
-        // or team data.
-        if (existingUser != null)
-        {
-            // Existing user found, return this user and existed=true
-            return new()
-            {
-                User = existingUser,
-                IsNew = false
-            };
-        }
-
-        // User was not found in the database, create them. We have to create a scope with default tenant because we are setting users to this tenant
-        using var __ = _userContextScopeFactory.CreateScope(_multitenancySettings.DefaultTenantId);
-
-        // We are creating user with minimal data, because sync will update it later
-        var newUser = new ServerUser
-        {
-            Id = -1,
-            Username = userSource.Username,
-            Name = userSource.Name,
-            Enabled = userSource.Enabled,
-            ExternalId = userSource.ExternalId,
-            TenantId = _multitenancySettings.DefaultTenantId
-        };
-
-        // Id -1 is only a placeholder for the insert. The real ID comes from the re-read below,
-        // which is why the created object itself is not returned.
-        await _userDatabase.CreateAsync(newUser, cancellationToken);
-
-        // After creation, try to get user from the database again - it will return that user with resolved ID
-        var user = await _userDatabase.GetAsync(new()
-        {
-            ExternalIds = [userSource.ExternalId]
-        }, cancellationToken);
-
-        // The null-forgiving operator assumes the row just inserted is found again by its
-        // ExternalId within this call.
-        return new()
-        {
-            User = user!,
-            IsNew = true
-        };
-    }
-
-    /// <summary>
-    /// Destroyed users are included, so this can return an account that can no longer log in.
-    /// </summary>
-    public async Task<ServerUser?> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        var foundUsers = await _userDatabase.GetAllAsync(new()
-        {
-            ExternalIds = [userSource.ExternalId],
-            IncludeDestroyed = true
-        }, cancellationToken);
-
-        return foundUsers.FirstOrDefault();
-    }
-
-    /// <summary>
-    /// The tenant is taken from the source, unlike GetOrCreateUserAsync, which always uses the
-    /// default tenant.
-    /// </summary>
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-    {
-        var userToCreate = new ServerUser
-        {
-            Id = -1,
-            Enabled = manicTimeUser.Enabled,
-            ExternalId = manicTimeUser.ExternalId,
-            Name = manicTimeUser.Name,
-            Username = manicTimeUser.Username,
-            TenantId = manicTimeUser.TenantId
-        };
-
-        await _userDatabase.CreateAsync(userToCreate, cancellationToken);
-
-        var user = await _userDatabase.GetAsync(new()
-        {
-            ExternalIds = [manicTimeUser.ExternalId]
-        }, cancellationToken);
-
-        // The null-forgiving operator assumes the insert succeeded and the ExternalId is unique
-        // enough for GetAsync to find it.
-        return user!;
-    }
-
-    public async Task<ServerUser> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        // We need to break the security stamp, this is the only way to cancel all login cookies
-        await _userDatabase.RefreshSecurityStampAsync(user.Id, cancellationToken);
-
-        var loadedUser = await _userDatabase.GetAsync(new()
-        {
-            Ids = [user.Id]
-        }, cancellationToken);
-
-        // This assumes the user ID exists; an unknown ID throws a NullReferenceException here.
-        // When there is no lockout, the first read is returned without a second query.
-        if (loadedUser!.LockoutEnd == null)
-        {
-            return loadedUser;
-        }
-
-        // Unlock the user immediatelly
-        await _userDatabase.SetLockoutEndAsync(user.Id, null, cancellationToken);
-
-        // The user is re-read so that the returned object reflects the cleared lockout.
-        loadedUser = await _userDatabase.GetAsync(new()
-        {
-            Ids = [user.Id]
-        }, cancellationToken);
-
-        return loadedUser!;
-    }
-
-    public async Task<ServerUser> LockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        // We need to break the security stamp, this is the only way to cancel all login cookies
-        await _userDatabase.RefreshSecurityStampAsync(user.Id, cancellationToken);
-
-        var loadedUser = await _userDatabase.GetAsync(new()
-        {
-            Ids = [user.Id]
-        }, cancellationToken);
-
-        // An existing lockout is kept as it is and not extended. Sessions are still invalidated by
-        // the refresh above.
-        if (loadedUser!.LockoutEnd != null)
-        {
-            return loadedUser;
-        }
-
-        // Setup lockout
-        await _userDatabase.SetLockoutAsync(
-            userId: user.Id,
-            duration: _globalAppSettings.DisabledUserLockoutDuration,
-            cancellationToken: cancellationToken
-        );
-
-        loadedUser = await _userDatabase.GetAsync(new()
-        {
-            Ids = [user.Id]
-        }, cancellationToken);
-
-        return loadedUser!;
-    }
+    private static HashSet<string> ListNonExistingExternalIds(IEnumerable<string> requested, IEnumerable<string> found)
+        => requested.Except(found).ToHashSet();
 
     public async Task<ServerUser> SetPrimaryTeamAsync(int userId, int? primaryTeamId,
         CancellationToken cancellationToken = default)

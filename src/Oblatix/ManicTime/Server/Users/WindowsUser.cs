@@ -24,6 +24,12 @@ namespace Oblatix.ManicTime.Server.Users
         public string UserKey { get; }
         public string Username { get; }
 
+        /// <summary>
+        /// The display name and distinguished name of the directory entry, when it was looked up.
+        /// </summary>
+        public string Name { get; init; }
+        public string DistinguishedName { get; init; }
+
         public WindowsUser(string securityId, string username, Func<string, CancellationToken, Task<UserDetails>> getUserDetailsBySidAsync = null)
         {
             UserKey = securityId;

@@ -83,6 +83,54 @@ namespace Oblatix.ManicTime.Server.Users
             }, cancellationToken);
         }
 
+        /// <summary>
+        /// Returns the directory user with the given username, with its display and distinguished
+        /// names, or null if it can't be found
+        /// </summary>
+        [SupportedOSPlatform("windows")]
+        public Task<WindowsUser> FindUserAsync(string username, CancellationToken cancellationToken)
+        {
+            return Task.Run(() =>
+            {
+                foreach (var contextType in new[] { ContextType.Domain, ContextType.Machine })
+                {
+                    try
+                    {
+                        using var context = new PrincipalContext(contextType);
+                        using var user = UserPrincipal.FindByIdentity(context, username);
+                        if (user != null)
+                        {
+                            return new WindowsUser(user.Sid.ToString(), user.SamAccountName, GetUserDetailsAsync)
+                            {
+                                Name = user.DisplayName ?? user.Name,
+                                DistinguishedName = user.DistinguishedName,
+                            };
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ApplicationLog.WriteError(ex);
+                    }
+                }
+
+                return null;
+            }, cancellationToken);
+        }
+
+        [SupportedOSPlatform("windows")]
+        public async Task<IEnumerable<WindowsUser>> FindUsersAsync(IEnumerable<string> usernames, CancellationToken cancellationToken)
+        {
+            var found = new List<WindowsUser>();
+            foreach (var username in usernames)
+            {
+                if (await FindUserAsync(username, cancellationToken) is { } user)
+                {
+                    found.Add(user);
+                }
+            }
+            return found;
+        }
+
         [SupportedOSPlatform("windows")]
         private UserDetails GetUserDetails(string securityIdentifier, ContextType contextType)
         {

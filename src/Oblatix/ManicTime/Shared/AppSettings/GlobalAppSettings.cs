@@ -151,10 +151,3 @@ public class GlobalAppSettings
         }
     }
 }
-
-public static class GlobalAppSettingsExtensions
-{
-    public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("authenticationType");
-
-    public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<bool>("multitenancy.enabled");
-}

@@ -11,3 +11,12 @@ public static class StringExtensions
     public static string ToPascalCase(this string value)
         => string.IsNullOrEmpty(value) ? value : char.ToUpperInvariant(value[0]) + value[1..];
 }
+
+public static class ListExtensions
+{
+    public static void RemoveRange<T>(this List<T> list, IEnumerable<T> items)
+    {
+        foreach (var item in items)
+            list.Remove(item);
+    }
+}

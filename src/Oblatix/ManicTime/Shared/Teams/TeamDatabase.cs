@@ -80,6 +80,19 @@ public class TeamDatabase : IObservable<TeamSaved>
         }
     }
 
+    /// <summary>
+    /// Makes exactly the given users members of the team; members kept keep their membership.
+    /// </summary>
+    public async Task SetTeamUsersAsync(int teamId, IEnumerable<int> userIds, CancellationToken cancellationToken = default)
+    {
+        var wanted = userIds.ToHashSet();
+        foreach (var team in Where(a => a.Id == teamId))
+        {
+            var kept = team.Members.Where(a => wanted.Contains(a.UserId)).ToArray();
+            await SaveAsync(team with { Members = kept.Concat(wanted.Except(kept.Select(a => a.UserId)).Select(a => new TeamMember(a))).ToArray() }, cancellationToken);
+        }
+    }
+
     private Team[] Where(Func<Team, bool> predicate)
     {
         lock (_teams)

@@ -72,6 +72,27 @@ public record ServerUser
     public ServerUser SetMailError(string mailError) => this with { MailError = mailError };
 
     public UserEntity CreateUserEntity() => new(Id, DisplayName ?? Username);
+
+    /// <summary>
+    /// What may be done with this user: edit it; for a local account also change its e-mail, reset
+    /// its password and lock or unlock it; and, by someone else, lock, deactivate or delete it.
+    /// </summary>
+    public IReadOnlySet<ServerUserOperation> HasOperationsPermission(int currentUserId)
+    {
+        var operations = new HashSet<ServerUserOperation>(HasTextOperationsPermission());
+        if (UserType == "ManicTime")
+        {
+            operations.UnionWith([ServerUserOperation.ChangeEmail, ServerUserOperation.ResetPassword]);
+            operations.Add(LockSecret == null ? ServerUserOperation.Lock : ServerUserOperation.Unlock);
+        }
+        if (Id == currentUserId)
+            operations.Remove(ServerUserOperation.Lock);
+        else
+            operations.UnionWith([ServerUserOperation.Deactivate, ServerUserOperation.Delete]);
+        return operations;
+    }
+
+    public static IReadOnlySet<ServerUserOperation> HasTextOperationsPermission() => new HashSet<ServerUserOperation> { ServerUserOperation.Edit };
 }
 
 /// <summary>

@@ -42,13 +42,12 @@ public class UserSearchParameters
     public bool? IsDestroyed { get; init; }
     public bool IncludeDestroyed { get; init; }
     public bool BypassTenantIsolation { get; init; }
+    public bool? IsTeamMember { get; init; }
 }
 
 public interface IUserDatabase
 {
-    Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken);
-
-    Task<ServerUser> GetAsync(int userId, CancellationToken cancellationToken);
+    Task<ServerUser[]> FindAsync(UserDatabaseQuery query, CancellationToken cancellationToken);
 
     Task<ServerUser> GetAsync(UserSearchParameters parameters, CancellationToken cancellationToken);
 
@@ -87,6 +86,22 @@ public interface IUserDatabase
 }
 
 /// <summary>
+/// The lookups that share the name GetAsync with the search by parameters; as extensions they leave
+/// a target-typed search (GetAsync(new() { … })) to that one.
+/// </summary>
+public static class UserDatabaseExtensions
+{
+    public static Task<ServerUser[]> GetAsync(this IUserDatabase userDatabase, UserDatabaseQuery query, CancellationToken cancellationToken)
+        => userDatabase.FindAsync(query, cancellationToken);
+
+    /// <summary>
+    /// The user with the id, unless destroyed.
+    /// </summary>
+    public static Task<ServerUser> GetAsync(this IUserDatabase userDatabase, int userId, CancellationToken cancellationToken)
+        => userDatabase.GetAsync(new UserSearchParameters { Ids = [userId] }, cancellationToken);
+}
+
+/// <summary>
 /// Users kept in memory; team membership comes from the team database.
 /// </summary>
 public class UserDatabase(TeamDatabase teamDatabase) : IUserDatabase
@@ -94,11 +109,8 @@ public class UserDatabase(TeamDatabase teamDatabase) : IUserDatabase
     private readonly Dictionary<int, ServerUser> _users = new();
     private int _lastId;
 
-    public Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken)
+    public Task<ServerUser[]> FindAsync(UserDatabaseQuery query, CancellationToken cancellationToken)
         => Task.FromResult(Where(query.Matches));
-
-    public Task<ServerUser> GetAsync(int userId, CancellationToken cancellationToken)
-        => Task.FromResult(Where(a => a.Id == userId && !a.IsDestroyed).SingleOrDefault());
 
     public async Task<ServerUser> GetAsync(UserSearchParameters parameters, CancellationToken cancellationToken)
         => (await GetAllAsync(parameters, cancellationToken)).FirstOrDefault();
@@ -108,10 +120,13 @@ public class UserDatabase(TeamDatabase teamDatabase) : IUserDatabase
         var teamUserIds = parameters.TeamId == null ? null : await teamDatabase.GetUserIdsAsync(parameters.TeamId.Value, cancellationToken);
         var tenantId = parameters.BypassTenantIsolation ? null : UserContextAccessor.Current?.TenantId;
         var externalIds = parameters.ExternalIds?.ToHashSet();
+        var memberIds = parameters.IsTeamMember == null ? null
+            : (await teamDatabase.GetAllAsync(cancellationToken)).SelectMany(a => a.Members).Select(a => a.UserId).ToHashSet();
         return Where(a => (parameters.IsDestroyed == null ? parameters.IncludeDestroyed || !a.IsDestroyed : a.IsDestroyed == parameters.IsDestroyed) &&
                           (parameters.Ids == null || parameters.Ids.Contains(a.Id)) &&
                           (externalIds == null || externalIds.Contains(a.ExternalId)) &&
                           (teamUserIds == null || teamUserIds.Contains(a.Id)) &&
+                          (memberIds == null || memberIds.Contains(a.Id) == parameters.IsTeamMember) &&
                           (tenantId == null || a.TenantId == null || a.TenantId == tenantId));
     }
 

@@ -60,7 +60,7 @@ namespace Oblatix.ManicTime.Server.Users.Filtering
                 return new[] { _userAccessor.User };
             }
 
-            var users = userIdsToCheck == null ? await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false) : await _userDatabase.GetUsersAsync(cancellationToken, userIdsToCheck).ConfigureAwait(false);
+            var users = userIdsToCheck == null ? await _userDatabase.GetUsersAsync(cancellationToken).ConfigureAwait(false) : await _userDatabase.GetUsersAsync(cancellationToken, userIdsToCheck).ConfigureAwait(false);
 
             // The global ViewUsers permission returns every loaded user unfiltered.
             if (_authorizationTokenAccessor.Token.IsAuthorized(Operation.ViewUsers))

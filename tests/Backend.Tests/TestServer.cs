@@ -28,7 +28,6 @@ public sealed class TestServer : IDisposable
             if (configureServices != null)
                 builder.ConfigureTestServices(configureServices);
         });
-        _factory.Server.PreserveExecutionContext = true;
     }
 
     public IServiceProvider Services => _factory.Services;

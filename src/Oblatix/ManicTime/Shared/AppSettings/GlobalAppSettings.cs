@@ -72,7 +72,8 @@ public class GlobalAppSettings
         => GetUpdaterAsync(ScopesFor(null, true).DefaultIfEmpty(SettingsScope.Global).Take(1).ToArray(), null, cancellationToken);
 
     /// <summary>
-    /// Only one updater is open at a time; the wait ends after lockTimeout when one is given.
+    /// An updater of the first given scope. Only one updater is open at a time; the wait ends after
+    /// lockTimeout when one is given.
     /// </summary>
     public async Task<Updater> GetUpdaterAsync(SettingsScope[] scopes, TimeSpan? lockTimeout, CancellationToken cancellationToken = default)
     {

@@ -9,7 +9,7 @@ namespace Oblatix.ManicTime.Server.Screenshots;
 /// </summary>
 public class ScreenshotsDiagnosticsService(GlobalAppSettings globalAppSettings)
 {
-    public string GetUserScreenshotsFolder(string userId)
+    private string GetUserScreenshotsFolder(string userId)
         => Path.Combine(globalAppSettings.GetSnapshotForGlobalScope().GetScreenshotsSettings().Dir ??
                         Path.Combine(AppContext.BaseDirectory, "Screenshots"), userId);
 

@@ -113,10 +113,11 @@ public class UsersTests
         var waiting = await CreateAsync(server, "bob@example.com");
         var active = await ActivateAsync(server);
 
-        await service.ChangeUserEmailAsync(active.Id, "ann@example.org", default);
+        await service.ChangeUserEmailAsync(active.Id, "Ann@Example.ORG", default);
         var changed = await users.GetAsync(active.Id, default);
-        Assert.Equal(("ann@example.org", "ann@example.org"), (changed.Username, changed.UserKey));
+        Assert.Equal(("Ann@Example.ORG", "ann@example.org"), (changed.Username, changed.UserKey));
         Assert.NotEqual(active.Token, changed.Token);
+        Assert.NotEqual(System.Net.HttpStatusCode.Unauthorized, (await server.Client("ANN@example.org", "pw").GetAsync("/ui-api/setup")).StatusCode);
         await Assert.ThrowsAsync<NotFoundException>(() => service.ChangeUserEmailAsync(99, "x@example.com", default));
 
         await service.SetMailErrorAsync(waiting.Id, "bounced", default);
@@ -267,6 +268,19 @@ public class UsersTests
 
         await server.Get<UserService>().RenameDuplicateUsernames(default);
         Assert.Equal(new[] { "admin", "ann", "ANN_old", "ann_old1", "bob" }, (await users.GetUsersAsync(default)).Select(a => a.Username));
+    }
+
+    [Fact]
+    public async Task Suffixed_windows_usernames_are_left_alone_outside_Windows()
+    {
+        if (OperatingSystem.IsWindows())
+            return;
+        using var server = new TestServer();
+        var users = server.Get<IUserDatabase>();
+        var user = await users.SaveAsync(ServerUser.CreateNew("Windows", "S-1", @"CORP\ursula_#4", "Ursula") with { Suffix = "_#4" }, default);
+
+        await Assert.ThrowsAsync<PlatformNotSupportedException>(() => server.Get<UserService>().RenameDuplicateUsernamesAsync(default));
+        Assert.Equal(@"CORP\ursula_#4", (await users.GetAsync(user.Id, default)).Username);
     }
 
     [Fact]

@@ -60,7 +60,7 @@ public partial class UserService : IUserService
 
         var editedUser = existingSettings.UserType switch
         {
-            "ManicTime" => existingSettings.Update(email, existingSettings.Name, email, null),
+            "ManicTime" => existingSettings.Update(email, existingSettings.Name, email.ToLower(), null),
             "Windows" => existingSettings.Update(existingSettings.Username, existingSettings.DisplayName,
                 existingSettings.UserKey, email),
             _ => throw new UserNotFoundException()

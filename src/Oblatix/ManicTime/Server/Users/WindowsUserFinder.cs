@@ -85,7 +85,7 @@ namespace Oblatix.ManicTime.Server.Users
 
         /// <summary>
         /// Returns the directory user with the given username, with its display and distinguished
-        /// names, or null if it can't be found
+        /// names, or null if it can't be found. Outside Windows it throws PlatformNotSupportedException.
         /// </summary>
         [SupportedOSPlatform("windows")]
         public Task<WindowsUser> FindUserAsync(string username, CancellationToken cancellationToken)
@@ -107,7 +107,7 @@ namespace Oblatix.ManicTime.Server.Users
                             };
                         }
                     }
-                    catch (Exception ex)
+                    catch (Exception ex) when (ex is not PlatformNotSupportedException)
                     {
                         ApplicationLog.WriteError(ex);
                     }

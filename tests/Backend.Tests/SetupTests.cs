@@ -47,6 +47,8 @@ public class SetupTests
         Assert.Equal("\"Invalid\"", await client.GetStringAsync($"{Url}/checkUser?clientUsername=nobody"));
         Assert.Equal("\"Invalid\"", await client.GetStringAsync($"{Url}/checkUser?clientUsername="));
         Assert.Equal(HttpStatusCode.Unauthorized, (await server.Client(null).GetAsync($"{Url}/checkUser?clientUsername=admin")).StatusCode);
+        await server.AddUserAsync("worker");
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.Client("worker", "secret").GetAsync($"{Url}/checkUser?clientUsername=admin")).StatusCode);
     }
 
     [Fact]
@@ -80,5 +82,7 @@ public class SetupTests
 
         var body = JObject.Parse(await (await server.Client().PostAsync(Url, null)).Content.ReadAsStringAsync());
         Assert.Equal(("http://tracker", "pw", "forbid"), ((string)body["server"]["url"], (string)body["server"]["password"], (string)body["_override"]));
+        await server.AddUserAsync("worker");
+        Assert.Equal(HttpStatusCode.Forbidden, (await server.Client("worker", "secret").PostAsync(Url, null)).StatusCode);
     }
 }

@@ -236,6 +236,7 @@ public class UsersTests
 
         Assert.True(await service.CheckAllowedOperationsAsync(waiting, admin.Id, ServerUserOperation.Unlock));
         Assert.False(await service.CheckAllowedOperationsAsync(admin, admin.Id, ServerUserOperation.Delete));
+        Assert.False(await service.CheckAllowedOperationsAsync(deactivated, admin.Id, ServerUserOperation.Delete));
         Assert.True(await service.IsAllowedToAsync(admin.Id, waiting, ServerUserOperation.Delete, default));
 
         using (ActAs(server, admin, Operation.ViewUsers))

@@ -57,10 +57,10 @@ namespace Oblatix.ManicTime.Server.Users
 						var sameUsernameUsers = users.Where(a => a.Username == windowsUser.Username);
 						foreach (var user in sameUsernameUsers)
 						{
-							// Any user sharing a UserKey with a different user id is removed from
-							// the non-deleted set. A removed user gets no entry in the result at
-							// all.
-							if (users.Where(a => a.UserKey == user.UserKey && a.UserId != user.UserId) is { } commonKeyUsers && commonKeyUsers.Any())
+							// Any other user sharing the UserKey of a user still in the non-deleted
+							// set is removed from it, so the first of them stays. A removed user
+							// gets no entry in the result at all.
+							if (nonDeletedUsers.Contains(user) && users.Where(a => a.UserKey == user.UserKey && a.UserId != user.UserId) is { } commonKeyUsers && commonKeyUsers.Any())
 							{
 								nonDeletedUsers = nonDeletedUsers.Except(commonKeyUsers);
 							}
@@ -81,9 +81,9 @@ namespace Oblatix.ManicTime.Server.Users
 
         public async Task<bool> CheckAllowedOperationsAsync(ServerUser user, int currentUserId, ServerUserOperation serverUserOperation,CancellationToken cancellationToken = default)
         {
-            // A deleted user passes for every operation. Otherwise the operation must be in the
+            // A deleted user allows only the text operations. Otherwise the operation must be in the
             // set computed for the current user.
-            if (user.Deleted || user.HasOperationsPermission(currentUserId).Contains(serverUserOperation))
+            if ((user.Deleted ? ServerUser.HasTextOperationsPermission() : user.HasOperationsPermission(currentUserId)).Contains(serverUserOperation))
             {
 				return true;
             }

@@ -6,6 +6,8 @@ using Oblatix.ManicTime.Shared.Conversion;
 using Oblatix.ManicTime.Shared.Logging;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
+using System.Security.Cryptography;
+using System.Text;
 
 namespace Oblatix.ManicTime.Server.Users;
 
@@ -56,7 +58,7 @@ public partial class UserService : IUserService
 
         var serverUser = users.SingleOrDefault();
         if (serverUser is not { PasswordResetSecret: not null } ||
-            TripleDesCipher.Decrypt(serverUser.PasswordResetSecret) != manicTimeUser.PasswordResetSecret)
+            !CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(TripleDesCipher.Decrypt(serverUser.PasswordResetSecret)), Encoding.UTF8.GetBytes(manicTimeUser.PasswordResetSecret)))
         {
             return null;
         }

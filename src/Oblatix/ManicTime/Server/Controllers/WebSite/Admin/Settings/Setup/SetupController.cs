@@ -53,6 +53,8 @@ public class SetupController : Controller
         bool updateClientPassword,
         CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         try
         {
             if (string.IsNullOrEmpty(clientUsername))
@@ -106,6 +108,8 @@ public class SetupController : Controller
     [HttpPost("")]
     public object Post(CancellationToken cancellationToken)
     {
+        _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
+
         this.Response.ContentType = Oblatix.ManicTime.Shared.Http.MediaTypes.ApplicationJson;
         this.Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 

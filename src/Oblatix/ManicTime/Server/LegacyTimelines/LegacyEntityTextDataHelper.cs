@@ -50,11 +50,11 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
         public static string? GetTextDataFromActivity(
             string schemaName,
             string entityTypeName,
-            int? relactedActivityId,
+            int? relatedActivityId,
             string? activityNotes,
             ExpandoObject? other)
         {
-            return GetTextData(schemaName, entityTypeName, relactedActivityId, activityNotes, other);
+            return GetTextData(schemaName, entityTypeName, relatedActivityId, activityNotes, other);
         }
 
         /// <summary>
@@ -71,12 +71,12 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
         private static string? GetTextData(
             string schemaName,
             string entityTypeName,
-            int? relactedActivityId,
+            int? relatedActivityId,
             string? activityNotes,
             ExpandoObject? other)
         {
             // With nothing to write, null is returned instead of an empty root element.
-            if ((other is null || !other.Any()) && relactedActivityId == null && activityNotes == null)
+            if ((other is null || !other.Any()) && relatedActivityId == null && activityNotes == null)
             {
                 return null;
             }
@@ -88,11 +88,11 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
             IEnumerable<KeyValuePair<string, object?>>? values = other;
             values = values ?? Enumerable.Empty<KeyValuePair<string, object?>>();
 
-            if (relactedActivityId != null)
+            if (relatedActivityId != null)
             {
                 // RelatedActivityId and Notes are appended after the other values, so they come
                 // last in the XML.
-                values = values.Append(new KeyValuePair<string, object?>("RelatedActivityId", relactedActivityId.Value));
+                values = values.Append(new KeyValuePair<string, object?>("RelatedActivityId", relatedActivityId.Value));
             }
             if (activityNotes != null)
             {

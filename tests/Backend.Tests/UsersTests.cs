@@ -170,7 +170,7 @@ public class UsersTests
         }
         using (var updater = await settings.GetUpdaterForGlobalScopeAsync())
         {
-            GlobalAppSettingsExtensions.SetWorkTimeCustomWorkTime(updater, [new CustomWorkTime(user.Id, 6), new CustomWorkTime(other.Id, 7)]);
+            updater.SetWorkTimeCustomWorkTime([new CustomWorkTime(user.Id, 6), new CustomWorkTime(other.Id, 7)]);
             await updater.CommitAsync();
         }
         using (var updater = await settings.GetUpdaterAsync([SettingsScopes.User(user.Id)], null))
@@ -191,7 +191,7 @@ public class UsersTests
         Assert.Equal(new[] { other.Id }, (await server.Get<TeamDatabase>().GetAllAsync()).Single().Members.Select(a => a.UserId));
         Assert.Empty(await server.Get<ITimelineService>().GetTimelinesAsync(default));
         Assert.Equal(new[] { other.Id }, server.Get<AssignmentUpdaterFactory>().GetAll().Select(a => a.UserId));
-        Assert.Equal(new[] { other.Id }, GlobalAppSettingsExtensions.GetWorkTimeCustomWorkTime(settings.GetSnapshot()).Select(a => a.UserId));
+        Assert.Equal(new[] { other.Id }, settings.GetSnapshot().GetWorkTimeCustomWorkTime().Select(a => a.UserId));
         Assert.Null(settings.GetSnapshot([SettingsScopes.User(user.Id)]).Get<string>("theme"));
     }
 

@@ -10,10 +10,10 @@ namespace Oblatix.ManicTime.Server
 
         public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<bool>("multitenancy.enabled");
 
-        public static List<CustomWorkTime> GetWorkTimeCustomWorkTime(IGlobalAppSettingsSnapshot snapshot)
+        public static List<CustomWorkTime> GetWorkTimeCustomWorkTime(this IGlobalAppSettingsSnapshot snapshot)
             => snapshot.Get<List<CustomWorkTime>>("workTime.customWorkTime") ?? new List<CustomWorkTime>();
 
-        public static void SetWorkTimeCustomWorkTime(GlobalAppSettings.Updater updater, List<CustomWorkTime> customWorkTimes)
+        public static void SetWorkTimeCustomWorkTime(this GlobalAppSettings.Updater updater, List<CustomWorkTime> customWorkTimes)
         {
             var workTime = updater.Get<JObject>("workTime") ?? new JObject();
             workTime["customWorkTime"] = JArray.FromObject(customWorkTimes);

@@ -49,20 +49,20 @@ public partial class UserService : IUserService
     {
         using var profile = Profiler.Task("UserService.ChangeUserEmailAsync");
 
-        var existingSettings =
+        var existingUser =
             (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds(userId), cancellationToken)
                 .ConfigureAwait(false)).SingleOrDefault();
 
-        if (existingSettings == null)
+        if (existingUser == null)
         {
             throw new NotFoundException($"User with id {userId} could not be found.");
         }
 
-        var editedUser = existingSettings.UserType switch
+        var editedUser = existingUser.UserType switch
         {
-            "ManicTime" => existingSettings.Update(email, existingSettings.Name, email.ToLower(), null),
-            "Windows" => existingSettings.Update(existingSettings.Username, existingSettings.DisplayName,
-                existingSettings.UserKey, email),
+            "ManicTime" => existingUser.Update(email, existingUser.Name, email.ToLower(), null),
+            "Windows" => existingUser.Update(existingUser.Username, existingUser.DisplayName,
+                existingUser.UserKey, email),
             _ => throw new UserNotFoundException()
         };
 
@@ -83,15 +83,15 @@ public partial class UserService : IUserService
         ServerUser serverUser,
         CancellationToken cancellationToken = default)
     {
-        var existingSettings = (await _userDatabase.GetAsync(
+        var existingUser = (await _userDatabase.GetAsync(
                 UserDatabaseQuery.All.WithUserTypeAndKey(serverUser.UserType, serverUser.UserKey), cancellationToken)
             .ConfigureAwait(false))
             .SingleOrDefault();
-        if (existingSettings == null)
+        if (existingUser == null)
         {
             return null;
         }
 
-        return await _userDatabase.SaveAsync(existingSettings.Deactivate(), cancellationToken).ConfigureAwait(false);
+        return await _userDatabase.SaveAsync(existingUser.Deactivate(), cancellationToken).ConfigureAwait(false);
     }
 }

@@ -46,9 +46,9 @@ namespace Oblatix.ManicTime.Server.Users
 				var windowsUsers = users.Where(a => a.UserType == "Windows");
 				// This collects the ids of every Windows user whose username appears more than
 				// once.
-				var windowsUserKeys = windowsUsers.GroupBy(a => a.Username).ToDictionary(a => a.Key, a => a.ToArray()).Where(a => a.Value.Length > 1).SelectMany(a => a.Value).Select(a => a.UserId).ToList();
+				var duplicateWindowsUserIds = windowsUsers.GroupBy(a => a.Username).ToDictionary(a => a.Key, a => a.ToArray()).Where(a => a.Value.Length > 1).SelectMany(a => a.Value).Select(a => a.UserId).ToList();
 
-				foreach (var userId in windowsUserKeys)
+				foreach (var userId in duplicateWindowsUserIds)
 				{
 					// The exclusion below applies only when the current user is in the list.
 					// Otherwise duplicates keep their operations.
@@ -72,9 +72,9 @@ namespace Oblatix.ManicTime.Server.Users
 			// Deleted users get only the text operations. Non-deleted users get operations
 			// computed relative to the current user. ToDictionary throws if the same UserId
 			// appears twice in the input.
-			var dictionary = deletedUsers.Select(a => (a, false))
-				.Union(nonDeletedUsers.Select(a => (a, true)))
-				.ToDictionary(a => a.a.UserId, a => a.Item2 ? a.a.HasOperationsPermission(currentUserId) : ServerUser.HasTextOperationsPermission());
+			var dictionary = deletedUsers.Select(a => (User: a, Active: false))
+				.Union(nonDeletedUsers.Select(a => (User: a, Active: true)))
+				.ToDictionary(a => a.User.UserId, a => a.Active ? a.User.HasOperationsPermission(currentUserId) : ServerUser.HasTextOperationsPermission());
 
 			return await Task.FromResult(dictionary);
 		}

@@ -19,11 +19,11 @@ public partial class UserService : IUserService
         var snapshot = _globalAppSettings.GetSnapshot(null, false);
 
         using var updater =
-            GlobalAppSettingsExtensions.AuthenticationType(snapshot) == "OpenIdConnect" && snapshot.MultitenancyEnabled()
+            snapshot.AuthenticationType() == "OpenIdConnect" && snapshot.MultitenancyEnabled()
                 ? await _globalAppSettings.GetUpdaterAsync(CancellationToken.None)
                 : await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
 
-        var customWorkTimes = GlobalAppSettingsExtensions.GetWorkTimeCustomWorkTime(updater);
+        var customWorkTimes = updater.GetWorkTimeCustomWorkTime();
         var userWorkTimes = customWorkTimes.Where(x => x.UserId == userId).ToArray();
         if (!userWorkTimes.Any())
         {
@@ -31,7 +31,7 @@ public partial class UserService : IUserService
         }
 
         customWorkTimes.RemoveRange(userWorkTimes);
-        GlobalAppSettingsExtensions.SetWorkTimeCustomWorkTime(updater, customWorkTimes);
+        updater.SetWorkTimeCustomWorkTime(customWorkTimes);
         await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 

@@ -21,11 +21,11 @@ public partial class UserService : IUserService
 		ServerUser user,
 		CancellationToken cancellationToken = default)
     {
-        using var _1 = Profiler.Task("UserService.RemoveAllUserReferences");
+        using var _ = Profiler.Task("UserService.RemoveAllUserReferences");
 
         // Only the steps inside this block run under the user's own context and user settings
         // scope. Team, settings and single-tenant assignment cleanup run outside it.
-        using (var userContextScope = _userContextScopeFactory.Create(
+        using (_userContextScopeFactory.Create(
                    new UserContext(
                        user,
                        AuthorizationToken.NotSet,

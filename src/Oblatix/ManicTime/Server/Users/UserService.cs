@@ -135,7 +135,7 @@ public partial class UserService(
         );
 
         // Find all still-referenced deleted users
-        var allDeletedUsers = new List<ServerUser>();
+        var referencedDeletedUsers = new List<ServerUser>();
 
         // This issues one count query per destroyed user, so the cost grows linearly with the
         // number of deleted accounts.
@@ -150,12 +150,12 @@ public partial class UserService(
 
             if (totalUserCount > 0)
             {
-                allDeletedUsers.Add(deletedUser);
+                referencedDeletedUsers.Add(deletedUser);
             }
         }
 
         // Only destroyed users whose count was above zero are processed here.
-        foreach (var deletedUser in allDeletedUsers)
+        foreach (var deletedUser in referencedDeletedUsers)
         {
             // Find all users per team
             foreach (var team in await _teamDatabase.GetAllWithMemberCountAsync(new()
@@ -170,12 +170,12 @@ public partial class UserService(
                 }, cancellationToken);
 
                 // Remove deleted user from team
-                var updatedUIds = users
+                var updatedUserIds = users
                     .Where(u => u.Id != deletedUser.Id)
                     .Select(u => u.Id);
                 // The team's membership is rewritten to the current user list minus the deleted
                 // user, so membership is replaced, not removed incrementally.
-                await _teamDatabase.SetTeamUsersAsync(team.Id, updatedUIds, cancellationToken);
+                await _teamDatabase.SetTeamUsersAsync(team.Id, updatedUserIds, cancellationToken);
             }
 
             // Break primary team link

@@ -49,8 +49,8 @@ internal class DocumentFingerprintService
     {
         // All categorization document metadata is loaded and the earliest UpdatedUtcTime is
         // picked. No documents gives no fingerprint.
-        var allMetadata = (await _documentDatabase.GetMetadataAsync("CategorizationDocument", DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false)).MinBy(a => a.UpdatedUtcTime);
-        DateOnly? dateOnly = allMetadata == null ? null : DateOnly.FromDateTime(allMetadata.UpdatedUtcTime);
+        var oldestMetadata = (await _documentDatabase.GetMetadataAsync("CategorizationDocument", DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false)).MinBy(a => a.UpdatedUtcTime);
+        DateOnly? dateOnly = oldestMetadata == null ? null : DateOnly.FromDateTime(oldestMetadata.UpdatedUtcTime);
         if (dateOnly == null)
             return null;
 

@@ -110,8 +110,7 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
             }
             
             var name = GetTextDataRootName(schemaName, entityTypeName);
-            var content = new XElement(name, elements).ToString(SaveOptions.DisableFormatting); 
-            return content;
+            return new XElement(name, elements).ToString(SaveOptions.DisableFormatting);
 
         }
 

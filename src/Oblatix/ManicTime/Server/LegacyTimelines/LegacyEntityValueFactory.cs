@@ -26,8 +26,6 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
                 valuesForTextData = valuesForTextData.Append(new KeyValuePair<string, object?>("name", group.DisplayName)).ToArray();
             }
             var values = valuesForTextData
-    
-
                 .Append(new KeyValuePair<string, object?>("color", group.Color))
                 .Append(new KeyValuePair<string, object?>("skipColor", group.SkipColor))
                 .Append(new KeyValuePair<string, object?>("icon16", group.Icon16))
@@ -64,8 +62,6 @@ namespace Oblatix.ManicTime.Server.LegacyTimelines
             // false, because the appended null name is dropped.
             var values = LegacyEntityTextDataHelper.GetValuesFromTextData(activity.TextData)
                 .Append(new KeyValuePair<string, object?>("name", setName ? activity.DisplayName : null))
-    
-
                 .Append(new KeyValuePair<string, object?>("groupId", activity.GroupId != null ? groups[activity.GroupId].EntityId : null))
                 .Append(new KeyValuePair<string, object?>("groupListId", activity.GroupListId != null ? groupLists[activity.GroupListId].EntityId : null))
                 .Append(new KeyValuePair<string, object?>("isActive", activity.IsActive))

@@ -87,8 +87,4 @@ public class ScreenshotsSettingsViewModel
     public bool Enabled { get; set; }
     public string? Dir { get; set; }
     public int? KeepDays { get; set; }
-
-    public ScreenshotsSettingsViewModel()
-    {
-    }
 }

@@ -2,6 +2,7 @@ using System.DirectoryServices.AccountManagement;
 using System.Runtime.Versioning;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Http;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -110,7 +111,7 @@ public class SetupController : Controller
     {
         _authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
 
-        this.Response.ContentType = Oblatix.ManicTime.Shared.Http.MediaTypes.ApplicationJson;
+        this.Response.ContentType = MediaTypes.ApplicationJson;
         this.Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 
 
@@ -149,7 +150,7 @@ public class SetupController : Controller
 
         try
         {
-            using var context = new System.DirectoryServices.AccountManagement.PrincipalContext(type, domain);
+            using var context = new PrincipalContext(type, domain);
             return context.ValidateCredentials(user, password);
         }
         catch (Exception e)

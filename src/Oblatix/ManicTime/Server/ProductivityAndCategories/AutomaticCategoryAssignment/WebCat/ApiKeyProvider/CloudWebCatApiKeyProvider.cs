@@ -54,7 +54,7 @@ public class CloudWebCatApiKeyProvider : IWebCatApiKeyProvider, IDisposable
         _appSettingsSubscription.Dispose();
     }
 
-    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot a)
+    private void OnAppSettingsChanged(IGlobalAppSettingsSnapshot snapshot)
     {
         // Setting the flag under the same lock keeps it from being cleared by a request that is
         // reading the old snapshot at the same moment.
